@@ -565,6 +565,7 @@ namespace Syrevex.Customizer
 
 		public void Restore()
 		{
+			OnRestore(null, null);
 		}
 
 		/// <summary>

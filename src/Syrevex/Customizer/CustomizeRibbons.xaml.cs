@@ -518,8 +518,6 @@ namespace Syrevex.Customizer
                         ctvi.Node.Attributes.Append(iconImageAtt);
                      }
                   }
-                  // NodeForSave is appended, not Node. Only Node has just been given the Image
-                  // attribute.
                   groupNode.AppendChild(ctvi.NodeForSave);
                }
             }
@@ -528,6 +526,7 @@ namespace Syrevex.Customizer
          RemoveTabs();
          _mangle = 0;
          HasUnsavedChanges = false;
+         ChangesMade = true;
       }
 
       /// <summary>
@@ -1204,9 +1203,12 @@ namespace Syrevex.Customizer
          commandTreeViewItem.Header = stackPanel;
          commandTreeViewItem.IconSize = size;
 
-         // Every command node is renamed when it enters the tree, so repeated copies of the same
-         // command get distinct Names.
-         this.Mangle(node);
+         // A command node is renamed only when its Name is already in the tree, so repeated copies
+         // of the same command get distinct Names and a script button keeps its RefName.
+         if (!this.Unique(node))
+         {
+            this.Mangle(node);
+         }
          commandTreeViewItem.Node = node;
          return commandTreeViewItem;
       }
@@ -1491,8 +1493,8 @@ namespace Syrevex.Customizer
       }
 
       /// <summary>
-      /// Script command DataSources are found by a Custom attribute equal to the button's Name.
-      /// This works only while that Name still equals the RefName written at creation.
+      /// Script command DataSources are found by a Custom attribute equal to the button's Name,
+      /// which CreateTreeViewCommand leaves as the RefName written at creation.
       /// </summary>
       private XmlNodeList GetAssociatedDataSourceNodes(CommandTreeViewItem ctvi)
       {
