@@ -13,6 +13,7 @@ namespace Syrevex.Customizer
 	class CustomCommandItem : StackPanel
 	{
 		XmlNode _node;
+		string _text;
 		Image _image;
 		ImageSource _imageSource;
 		bool _indent;
@@ -46,6 +47,7 @@ namespace Syrevex.Customizer
 			}
 			_imageSource = GAMLUtilities.GetImage(node);
 			_node = node;
+			_text = text;
 			Orientation = Orientation.Horizontal;
 
 			_image = new Image();
@@ -83,6 +85,14 @@ namespace Syrevex.Customizer
 				_imageSource = value;
 				_image.Source = _imageSource;
 			}
+		}
+
+		/// <summary>
+		/// Gets the label shown for the item
+		/// </summary>
+		public string Text
+		{
+			get { return _text; }
 		}
 
 		/// <summary>

@@ -1198,7 +1198,7 @@ namespace Syrevex.Customizer
 
 		private void OnListKeyDown(object sender, KeyEventArgs e)
 		{
-			if (e.Key == Key.Enter || e.Key == Key.Return)
+			if ((e.Key == Key.Enter || e.Key == Key.Return) && AddButton.IsEnabled)
 			{
 				OnAdd(null, null);
 			}
@@ -1236,11 +1236,11 @@ namespace Syrevex.Customizer
 				// Check to see if a menu needs to be added to root
 				CustomCommandItem selectedItem = CommandList.SelectedItem as CustomCommandItem;
 				// A Menu entry becomes a submenu, and submenus exist only at the root. Add is
-				// therefore blocked while a command inside a submenu is selected.
+				// therefore blocked while an entry inside a submenu is selected.
 				if (CommandItemIsMenu(selectedItem))
 				{
 					TreeViewItem selectedTreeItem = GuiTree.SelectedItem as TreeViewItem;
-					if (TreeViewItemIsCommand(selectedTreeItem) && !(GetTreeViewItemParent(selectedTreeItem) is TreeView))
+					if (!TreeViewItemIsSubmenu(selectedTreeItem) && !(GetTreeViewItemParent(selectedTreeItem) is TreeView))
 					{
 						// A menu cannot be added inside a submenu, so disable add
 						validTreeSelectionForCommand = false;

@@ -607,6 +607,8 @@ namespace Syrevex.Customizer
          {
             VisitTab(tab, GuiTree);
          }
+         // Save writes i18n_ContextLabel on a Context only when tab switching is disabled.
+         DisableTabSwitchingCheck.IsChecked = (_custom.SelectSingleNode("/GAML/Tabs/Context[@i18n_ContextLabel]") != null);
       }
 
       #region - properties
@@ -1064,6 +1066,8 @@ namespace Syrevex.Customizer
             string reference = null;
             GAMLUtilities.FindAttributeValue(node, "Ref", ref reference);
             System.Windows.Controls.TreeViewItem item = this.CreateTreeItem(text, phases, reference, null);
+            // Added before its groups, so Unique sees the commands already read in this tab.
+            parent.Items.Add(item);
             foreach (XmlNode child in node.ChildNodes)
             {
                string name = child.Name;
@@ -1076,7 +1080,6 @@ namespace Syrevex.Customizer
                   // No other child allowed
                }
             }
-            parent.Items.Add(item);
          }
       }
 
@@ -1089,6 +1092,7 @@ namespace Syrevex.Customizer
          string visibility = null;
          GAMLUtilities.FindAttributeValue(node, "Visibility", ref visibility);
          System.Windows.Controls.TreeViewItem item = this.CreateTreeItem(text, phases, reference, visibility);
+         parent.Items.Add(item);
          foreach (XmlNode child in node.ChildNodes)
          {
             string name = child.Name;
@@ -1105,7 +1109,6 @@ namespace Syrevex.Customizer
                // No other child allowed
             }
          }
-         parent.Items.Add(item);
       }
 
       /// <summary>
@@ -1299,7 +1302,8 @@ namespace Syrevex.Customizer
             XmlNode copy = Import(_newCustom, item.Node);
             CommandTreeViewItem commandTreeViewItem = CreateTreeViewCommand(copy);
             System.Windows.Controls.ItemCollection parent_items = selectedTabParent.Items;
-            int index = parent_items.Add(commandTreeViewItem);
+            int index = parent_items.IndexOf(selectedTab) + 1;
+            parent_items.Insert(index, commandTreeViewItem);
 
             GuiTree.Focus();
             System.Windows.Controls.TreeViewItem newItem = (parent_items[index] as System.Windows.Controls.TreeViewItem);
@@ -1552,20 +1556,20 @@ namespace Syrevex.Customizer
             foreach (XmlNode node in assocDSNodes)
             {
                string keyname = node.Attributes["Key"].InnerText;
-               if (keyname.Contains("ScriptCmd"))
+               if (keyname.EndsWith("ScriptCmd"))
                {
                   fileName = node.Attributes["ScriptFile"].InnerText;
                   refName = node.Attributes["Ref"].InnerText;
                }
-               else if (keyname.Contains("PhaseSens"))
+               else if (keyname.EndsWith("PhaseSens"))
                {
                   phases = node.Attributes["PhaseNames"].InnerText;
                }
-               else if (keyname.Contains("CmdSens"))
+               else if (keyname.EndsWith("CmdSens"))
                {
                   commandAvail = false;
                }
-               else if (keyname.Contains("MacroSens"))
+               else if (keyname.EndsWith("MacroSens"))
                {
                   macroAvail = false;
                }
@@ -1697,6 +1701,11 @@ namespace Syrevex.Customizer
             {
                CreateAttribute(_newCustom, "Sensitivity", "@" + topLevelNode.Attributes["Key"].InnerText + topLevelSensitivity, buttonNode);
             }
+            else
+            {
+               // No condition is left, so an edited button drops its old Sensitivity.
+               buttonNode.Attributes.RemoveNamedItem("Sensitivity");
+            }
 
             if (!editingExisting)
             {
@@ -1729,6 +1738,11 @@ namespace Syrevex.Customizer
                }
 
             }
+            else
+            {
+               // The tree label shows the new Command Text too.
+               ((item.Header as System.Windows.Controls.StackPanel).Children[1] as EditableTextBlock).Text = dlg.CommandText;
+            }
 
             this.HasUnsavedChanges = true;
          }
@@ -1744,6 +1758,9 @@ namespace Syrevex.Customizer
          _custom = new XmlDocument();
          _usingCustom = false;
          _custom.Load(_gamlPath);
+         _newCustom = new XmlDocument();
+         _newCustom.Load(_gamlPath);
+         RemoveTabs();
          InitializeTreeView();
          this.HasUnsavedChanges = true;
       }
@@ -1764,6 +1781,9 @@ namespace Syrevex.Customizer
          }
          _custom = new XmlDocument();
          _custom.Load(toLoad);
+         _newCustom = new XmlDocument();
+         _newCustom.Load(toLoad);
+         RemoveTabs();
          InitializeTreeView();
          this.HasUnsavedChanges = true;
       }

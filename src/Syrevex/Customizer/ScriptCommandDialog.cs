@@ -57,7 +57,7 @@ namespace Syrevex.Customizer
 			_phaseNames.Add("Test", "Test");
 			_phaseControls.Add("Test", Test);
 					
-			_phaseNames.Add("Ref", "");
+			_phaseNames.Add("Ref", "Ref");
 			_phaseControls.Add("Ref", Ref);
 
 			_phaseNames.Add("Result", "Result");
@@ -202,10 +202,15 @@ namespace Syrevex.Customizer
 						int start = _phases.IndexOf(_phaseNames[name]);
 						int stop = _phaseNames[name].Length;
 						// Takes the preceding comma along with the token: removing Scan from
-						// "Point,Scan,Wrap" gives start 5, length 5, leaving "Point,Wrap".
+						// "Point,Scan,Wrap" gives start 5, length 5, leaving "Point,Wrap". The first
+						// token takes the comma after it: "Point,Scan" less Point leaves "Scan".
 						if (start != 0 && _phases[start - 1] == ',')
 						{
 							--start;
+							++stop;
+						}
+						else if (start == 0 && _phases.Length > stop && _phases[stop] == ',')
+						{
 							++stop;
 						}
 						StringBuilder sb = new StringBuilder(_phases.Substring(0, start));
