@@ -21,6 +21,9 @@ namespace RibbonCustomizer.Tests
 			Assert.Equal(Phase.None, new PhaseVisibility("").Phases);
 			Assert.Equal(Phase.All, new PhaseVisibility("All").Phases);
 			Assert.Equal(Phase.EditSketch, new PhaseVisibility("Edit Sketch").Phases);
+			// True, or All within a list, stands for every phase.
+			Assert.Equal(Phase.All, new PhaseVisibility("True").Phases);
+			Assert.Equal(Phase.All, new PhaseVisibility("Point,All").Phases);
 			// Names toggle, so a repeated one cancels out.
 			Assert.Equal(Phase.None, new PhaseVisibility("Point,Point").Phases);
 		}

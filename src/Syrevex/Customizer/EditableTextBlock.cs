@@ -132,10 +132,11 @@ namespace Syrevex.Customizer
 					{
 						_lastText = Text;
 					}
-					else if (Text != _lastText)
+					else if (IsInEditMode && Text != _lastText)
 					{
-						// Raised before the value changes, so handlers still see edit mode on.
-						EditedEvent();
+						// Raised once, on leaving edit mode, before the value changes, so handlers
+						// still see edit mode on. A block with no handler raises nothing.
+						EditedEvent?.Invoke();
 					}
 					SetValue(IsInEditModeProperty, value);
 				}
@@ -181,8 +182,9 @@ namespace Syrevex.Customizer
 			}
 			else if (e.Key == Key.Escape)
 			{
-				IsInEditMode = false;
+				// Restored before edit mode is left, so a cancelled edit raises no EditedEvent.
 				Text = _lastText;
+				IsInEditMode = false;
 				e.Handled = true;
 			}
 		}

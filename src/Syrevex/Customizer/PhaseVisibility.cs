@@ -106,16 +106,29 @@ namespace Syrevex.Customizer
 				while (index > 0)
 				{
 					phase = remaining.Substring(0, index);
-					Toggle(StringToPhase(phase));
+					Apply(StringToPhase(phase));
 					remaining = remaining.Substring(index + 1);
 					index = remaining.IndexOf(",");
 				}
-				Toggle(StringToPhase(remaining));
+				Apply(StringToPhase(remaining));
 			}
 			catch
 			{
 				_phase = Phase.None;
 			}
+		}
+
+		/// <summary>
+		/// Applies one name of the list: All (or True) makes the set All, any other name toggles.
+		/// </summary>
+		void Apply(Phase phase)
+		{
+			if (Phase.All == phase)
+			{
+				_phase = Phase.All;
+				return;
+			}
+			Toggle(phase);
 		}
 
 		public void Toggle(Phase phase)
