@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 
 using System.Linq;
-using System.Windows.Controls;
 
 namespace Syrevex.Customizer
 {
