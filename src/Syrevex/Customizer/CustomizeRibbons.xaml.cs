@@ -1816,8 +1816,8 @@ namespace Syrevex.Customizer
 
       private void OnListKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
       {
-         // Both sides test Return, so only the Return key adds a command.
-         if (e.Key == System.Windows.Input.Key.Return || e.Key == System.Windows.Input.Key.Return)
+         // Key.Enter is the same key as Key.Return.
+         if (e.Key == System.Windows.Input.Key.Return)
          {
             this.OnAdd(null, null);
          }
