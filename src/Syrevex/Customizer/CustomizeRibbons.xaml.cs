@@ -1281,13 +1281,13 @@ namespace Syrevex.Customizer
          {
             return;
          }
-         System.Windows.Controls.TreeViewItem selectedTab = (System.Windows.Controls.TreeViewItem)this.GuiTree.SelectedItem;
-         if (TreeViewItemIsGroup(selectedTab))
+         System.Windows.Controls.TreeViewItem selectedItem = (System.Windows.Controls.TreeViewItem)this.GuiTree.SelectedItem;
+         if (TreeViewItemIsGroup(selectedItem))
          {
-            selectedTab.IsExpanded = true;
+            selectedItem.IsExpanded = true;
             XmlNode copy = Import(_newCustom, item.Node);
             CommandTreeViewItem commandTreeViewItem = CreateTreeViewCommand(copy);
-            System.Windows.Controls.ItemCollection selectedTab_items = selectedTab.Items;
+            System.Windows.Controls.ItemCollection selectedTab_items = selectedItem.Items;
             int index = selectedTab_items.Add(commandTreeViewItem);
 
             GuiTree.Focus();
@@ -1295,14 +1295,14 @@ namespace Syrevex.Customizer
             newItem.IsSelected = true;
             newItem.BringIntoView();
          }
-         else if (TreeViewItemIsGroupChild(selectedTab))
+         else if (TreeViewItemIsGroupChild(selectedItem))
          {
-            var selectedTabParent = this.GetTreeViewItemParent(selectedTab) as System.Windows.Controls.TreeViewItem;
-            selectedTabParent.IsExpanded = true;
+            var group = this.GetTreeViewItemParent(selectedItem) as System.Windows.Controls.TreeViewItem;
+            group.IsExpanded = true;
             XmlNode copy = Import(_newCustom, item.Node);
             CommandTreeViewItem commandTreeViewItem = CreateTreeViewCommand(copy);
-            System.Windows.Controls.ItemCollection parent_items = selectedTabParent.Items;
-            int index = parent_items.IndexOf(selectedTab) + 1;
+            System.Windows.Controls.ItemCollection parent_items = group.Items;
+            int index = parent_items.IndexOf(selectedItem) + 1;
             parent_items.Insert(index, commandTreeViewItem);
 
             GuiTree.Focus();
@@ -1710,12 +1710,12 @@ namespace Syrevex.Customizer
             if (!editingExisting)
             {
                // attach the button node.
-               System.Windows.Controls.TreeViewItem selectedTab = (System.Windows.Controls.TreeViewItem)this.GuiTree.SelectedItem;
-               if (TreeViewItemIsGroup(selectedTab))
+               System.Windows.Controls.TreeViewItem selectedItem = (System.Windows.Controls.TreeViewItem)this.GuiTree.SelectedItem;
+               if (TreeViewItemIsGroup(selectedItem))
                {
-                  selectedTab.IsExpanded = true;
+                  selectedItem.IsExpanded = true;
                   CommandTreeViewItem commandTreeViewItem = this.CreateTreeViewCommand(buttonNode);
-                  System.Windows.Controls.ItemCollection selectedTab_items = selectedTab.Items;
+                  System.Windows.Controls.ItemCollection selectedTab_items = selectedItem.Items;
                   int index = selectedTab_items.Add(commandTreeViewItem);
 
                   this.GuiTree.Focus();
@@ -1723,12 +1723,12 @@ namespace Syrevex.Customizer
                   newItem.IsSelected = true;
                   newItem.BringIntoView();
                }
-               else if (TreeViewItemIsGroupChild(selectedTab))
+               else if (TreeViewItemIsGroupChild(selectedItem))
                {
-                  var selectedTabParent = this.GetTreeViewItemParent(selectedTab) as System.Windows.Controls.TreeViewItem;
-                  selectedTabParent.IsExpanded = true;
+                  var group = this.GetTreeViewItemParent(selectedItem) as System.Windows.Controls.TreeViewItem;
+                  group.IsExpanded = true;
                   CommandTreeViewItem commandTreeViewItem = this.CreateTreeViewCommand(buttonNode);
-                  System.Windows.Controls.ItemCollection parent_items = selectedTabParent.Items;
+                  System.Windows.Controls.ItemCollection parent_items = group.Items;
                   int index = parent_items.Add(commandTreeViewItem);
 
                   this.GuiTree.Focus();
@@ -2119,7 +2119,7 @@ namespace Syrevex.Customizer
 
       private void UpdateButtonSensitivities()
       {
-         System.Windows.Controls.TreeViewItem tab = (System.Windows.Controls.TreeViewItem)this.GuiTree.SelectedItem;
+         System.Windows.Controls.TreeViewItem selectedItem = (System.Windows.Controls.TreeViewItem)this.GuiTree.SelectedItem;
 
          bool anything = (this.CommandList.SelectedItem != null);
          bool anythingBelow = (this.GuiTree.SelectedItem != null);
@@ -2127,7 +2127,7 @@ namespace Syrevex.Customizer
 
          // Add is disabled when a tab is selected, because commands can go only into a group or
          // beside a command.
-         this.AddButton.IsEnabled = (anythingToAdd && !(TreeViewItemIsTab(tab)));
+         this.AddButton.IsEnabled = (anythingToAdd && !(TreeViewItemIsTab(selectedItem)));
          this.UpButton.IsEnabled = anythingBelow;
          this.DeleteButton.IsEnabled = anythingBelow;
          this.DownButton.IsEnabled = anythingBelow;
