@@ -1287,13 +1287,11 @@ namespace Syrevex.Customizer
             selectedItem.IsExpanded = true;
             XmlNode copy = Import(_newCustom, item.Node);
             CommandTreeViewItem commandTreeViewItem = CreateTreeViewCommand(copy);
-            System.Windows.Controls.ItemCollection selectedTab_items = selectedItem.Items;
-            int index = selectedTab_items.Add(commandTreeViewItem);
+            selectedItem.Items.Add(commandTreeViewItem);
 
             GuiTree.Focus();
-            System.Windows.Controls.TreeViewItem newItem = (selectedTab_items[index] as System.Windows.Controls.TreeViewItem);
-            newItem.IsSelected = true;
-            newItem.BringIntoView();
+            commandTreeViewItem.IsSelected = true;
+            commandTreeViewItem.BringIntoView();
          }
          else if (TreeViewItemIsGroupChild(selectedItem))
          {
@@ -1301,14 +1299,12 @@ namespace Syrevex.Customizer
             group.IsExpanded = true;
             XmlNode copy = Import(_newCustom, item.Node);
             CommandTreeViewItem commandTreeViewItem = CreateTreeViewCommand(copy);
-            System.Windows.Controls.ItemCollection parent_items = group.Items;
-            int index = parent_items.IndexOf(selectedItem) + 1;
-            parent_items.Insert(index, commandTreeViewItem);
+            int index = group.Items.IndexOf(selectedItem) + 1;
+            group.Items.Insert(index, commandTreeViewItem);
 
             GuiTree.Focus();
-            System.Windows.Controls.TreeViewItem newItem = (parent_items[index] as System.Windows.Controls.TreeViewItem);
-            newItem.IsSelected = true;
-            newItem.BringIntoView();
+            commandTreeViewItem.IsSelected = true;
+            commandTreeViewItem.BringIntoView();
          }
          this.HasUnsavedChanges = true;
       }
@@ -1715,26 +1711,22 @@ namespace Syrevex.Customizer
                {
                   selectedItem.IsExpanded = true;
                   CommandTreeViewItem commandTreeViewItem = this.CreateTreeViewCommand(buttonNode);
-                  System.Windows.Controls.ItemCollection selectedTab_items = selectedItem.Items;
-                  int index = selectedTab_items.Add(commandTreeViewItem);
+                  selectedItem.Items.Add(commandTreeViewItem);
 
                   this.GuiTree.Focus();
-                  System.Windows.Controls.TreeViewItem newItem = (selectedTab_items[index] as System.Windows.Controls.TreeViewItem);
-                  newItem.IsSelected = true;
-                  newItem.BringIntoView();
+                  commandTreeViewItem.IsSelected = true;
+                  commandTreeViewItem.BringIntoView();
                }
                else if (TreeViewItemIsGroupChild(selectedItem))
                {
                   var group = this.GetTreeViewItemParent(selectedItem) as System.Windows.Controls.TreeViewItem;
                   group.IsExpanded = true;
                   CommandTreeViewItem commandTreeViewItem = this.CreateTreeViewCommand(buttonNode);
-                  System.Windows.Controls.ItemCollection parent_items = group.Items;
-                  int index = parent_items.Add(commandTreeViewItem);
+                  group.Items.Add(commandTreeViewItem);
 
                   this.GuiTree.Focus();
-                  System.Windows.Controls.TreeViewItem newItem = (parent_items[index] as System.Windows.Controls.TreeViewItem);
-                  newItem.IsSelected = true;
-                  newItem.BringIntoView();
+                  commandTreeViewItem.IsSelected = true;
+                  commandTreeViewItem.BringIntoView();
                }
 
             }
